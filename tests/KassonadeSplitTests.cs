@@ -31,6 +31,14 @@ namespace GARSANO.Tests
         }
 
         [Fact]
+        public void KeepsThePassedSpectrumInMzOrderWithTopNPeaks()
+        {
+            MassSpectrumCollection spectra = Nodes.Spectra("204.08667 80;300 10;500 100");
+            Assert.Equal(new[] { 1 }, Nodes.Passed(new Host("KassonadeSplit.TopNPeaks=2"), new KassonadeSplit(), spectra));
+            Assert.Equal(new[] { 204.08667, 300, 500 }, spectra[0].PeakCentroids.Select(peak => peak.Position));
+        }
+
+        [Fact]
         public void PassesOnlyTheSpectraWithTheMinimumNumberOfReporterIons()
         {
             var host = new Host("KassonadeSplit.ReporterIonMass=204.08667,292.10267", "KassonadeSplit.MinReporterIons=2");
@@ -45,16 +53,16 @@ namespace GARSANO.Tests
             Assert.Equal(new[] { 500.0 }, spectra[0].PeakCentroids.Select(peak => peak.Position));
         }
 
-        // Each ion has its own intensity threshold; a comma is read as the decimal symbol, a blank line is passed over.
+        // Each ion has its own intensity threshold, or else the Intensity Threshold; a comma is read as the decimal symbol, a blank line is passed over.
         [Fact]
         public void TakesTheReporterIonsAndTheirThresholdsFromTheFile()
         {
             string file = Path.GetTempFileName();
-            File.WriteAllText(file, "204,08667 0.5\n\n292.10267 0.01\n");
+            File.WriteAllText(file, "366.13947\n204,08667 0.5\n\n292.10267 0.01\n");
             int[] passed = Nodes.Passed(new Host("KassonadeSplit.FileName=" + file), new KassonadeSplit(),
-                Nodes.Spectra("204.08667 30;500 100", "292.10267 5;500 100", "204.08667 60;500 100"));
+                Nodes.Spectra("204.08667 30;500 100", "292.10267 5;500 100", "204.08667 60;500 100", "366.13947 20;500 100"));
             File.Delete(file);
-            Assert.Equal(new[] { 2, 3 }, passed);
+            Assert.Equal(new[] { 2, 3, 4 }, passed);
         }
     }
 }

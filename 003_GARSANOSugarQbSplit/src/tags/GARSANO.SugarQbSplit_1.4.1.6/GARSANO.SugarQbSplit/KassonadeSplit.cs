@@ -146,6 +146,10 @@ namespace GARSANO.SugarQbSplit
                             {
                                 intensityThresholds.Add(double.Parse(values[1], CultureInfo.InvariantCulture));
                             }
+                            else
+                            {
+                                intensityThresholds.Add(IntensityThreshold.Value);
+                            }
                         }
                     }
             }
@@ -359,7 +363,7 @@ namespace GARSANO.SugarQbSplit
         /// <returns>List of masses of the peaks with the highest intensity.</returns>
         private List<double> getTopNPeaks(MassSpectrum ms, int topN)
         {
-            MassCentroidCollection peakCentroids = ms.PeakCentroids;
+            MassCentroidCollection peakCentroids = new MassCentroidCollection(ms.PeakCentroids);
             peakCentroids.Sort(new DecendingCentroidsComparer());
             
             List<double> searchSpectrumMasses = new List<double>();
