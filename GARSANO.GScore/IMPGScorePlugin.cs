@@ -189,7 +189,7 @@ namespace GARSANO.GScore
         private bool isMassToleranceMatch(double searchMass, double referenceMass)
         {
 
-            if (MassTolerance.Value.Unit.Equals(MassToleranceUnit.Dalton))
+            if (MassTolerance.Value.Unit.Equals(MassToleranceUnit.Da))
             {
                 if (referenceMass < (searchMass + MassTolerance.Value.Tolerance) && referenceMass > (searchMass - MassTolerance.Value.Tolerance))
                 {
@@ -198,7 +198,7 @@ namespace GARSANO.GScore
 
             }
 
-            if (MassTolerance.Value.Unit.Equals(MassToleranceUnit.PPM))
+            if (MassTolerance.Value.Unit.Equals(MassToleranceUnit.ppm))
             {
                 if (referenceMass < ((searchMass) + ((searchMass) / 1000000) * MassTolerance.Value.Tolerance) && referenceMass > ((searchMass) - ((searchMass) / 1000000) * MassTolerance.Value.Tolerance))
                 {
@@ -207,7 +207,7 @@ namespace GARSANO.GScore
 
             }
 
-            if (MassTolerance.Value.Unit.Equals(MassToleranceUnit.Millimass))
+            if (MassTolerance.Value.Unit.Equals(MassToleranceUnit.mmu))
             {
                 if (referenceMass < ((searchMass) + (((searchMass) / (1000 * (searchMass))) * MassTolerance.Value.Tolerance)) && referenceMass > ((searchMass) - (((searchMass) / (1000 * (searchMass))) * MassTolerance.Value.Tolerance)))
                 {

@@ -4,8 +4,7 @@ using System.Collections.Generic;
 
 namespace Thermo.Magellan.MassSpec
 {
-    // The nodes spell each unit in two ways.
-    public enum MassToleranceUnit { ppm, Da, mmu, PPM = ppm, Dalton = Da, Millimass = mmu }
+    public enum MassToleranceUnit { ppm, Da, mmu }
 
     public class MassTolerance
     {
