@@ -175,7 +175,7 @@ namespace GARSANO.GScore
             for (int i = 0; i < sortedPeaks.Count; i++)
             {
                 int rank = (i + 1); 
-                double scorePerPeak = ((sortedPeaks[i].Intensity / sumIntensities) / (rank * 1.0)); 
+                double scorePerPeak = ((sortedPeaks[i].Intensity / sumIntensities) / rank); 
                 if (isMassToleranceMatch(mass1, sortedPeaks[i].Position) || isMassToleranceMatch(mass2, sortedPeaks[i].Position) ||
                     isMassToleranceMatch(mass3, sortedPeaks[i].Position) || isMassToleranceMatch(mass4, sortedPeaks[i].Position) ||
                     isMassToleranceMatch(mass5, sortedPeaks[i].Position) || isMassToleranceMatch(mass6, sortedPeaks[i].Position) ||
