@@ -155,9 +155,9 @@ namespace GARSANO.SugarQbSplit
             }
             else
             {
-                foreach (string x in ReporterIonMass.ValueStrings)
+                foreach (string selectedMass in ReporterIonMass.ValueStrings)
                 {
-                    reporterIons.Add(double.Parse(x, CultureInfo.InvariantCulture));
+                    reporterIons.Add(double.Parse(selectedMass, CultureInfo.InvariantCulture));
                 }
             }
 
@@ -343,7 +343,7 @@ namespace GARSANO.SugarQbSplit
             return searchSpectrumMasses;
         }
         
-        public class DecendingCentroidsComparer : IComparer<MassCentroid>
+        public class DescendingCentroidsComparer : IComparer<MassCentroid>
         {
             public int Compare(MassCentroid a, MassCentroid b)
             {
@@ -364,7 +364,7 @@ namespace GARSANO.SugarQbSplit
         private List<double> getTopNPeaks(MassSpectrum ms, int topN)
         {
             MassCentroidCollection peakCentroids = new MassCentroidCollection(ms.PeakCentroids);
-            peakCentroids.Sort(new DecendingCentroidsComparer());
+            peakCentroids.Sort(new DescendingCentroidsComparer());
             
             List<double> searchSpectrumMasses = new List<double>();
 
@@ -409,9 +409,9 @@ namespace GARSANO.SugarQbSplit
                 bool reporterIonDetected = false;
 
                 // See if first reporter ion which matches is detected for each charge state given
-                foreach (double charge in chargeStates)
+                foreach (double chargeStateMass in chargeStates)
                 {
-                    List<double> massToleranceMatch = getMassToleranceMatches(charge, searchSpectrumMasses);
+                    List<double> massToleranceMatch = getMassToleranceMatches(chargeStateMass, searchSpectrumMasses);
 
 
                     // The list is > 0, if there is at least one match in the tolerance window, 
@@ -425,12 +425,12 @@ namespace GARSANO.SugarQbSplit
                     // Option to remove the found reporter ions.
                     if (RemoveReporterIons.Value)
                     {
-                        foreach (double x in massToleranceMatch)
+                        foreach (double matchedMass in massToleranceMatch)
                         {
                             bool removedPeak = false;
                             for (int i = 0; i < ms.PeakCentroids.Count && !removedPeak; i++)
                             {
-                                if (ms.PeakCentroids[i].Position == x)
+                                if (ms.PeakCentroids[i].Position == matchedMass)
                                 {
                                     ms.PeakCentroids.RemoveAt(i);
                                     removedPeak = true;
@@ -475,8 +475,7 @@ namespace GARSANO.SugarQbSplit
                 {
                     if (intensityThresholds.Count > 0)
                     {
-                        double x = intensityThresholds.ElementAt(k);
-                        searchSpectrumMasses = applyIntensityThreshold(ms, ms.Header.BasePeakIntensity, x);
+                        searchSpectrumMasses = applyIntensityThreshold(ms, ms.Header.BasePeakIntensity, intensityThresholds.ElementAt(k));
                     }
                     else
                     {
@@ -484,9 +483,9 @@ namespace GARSANO.SugarQbSplit
                         searchSpectrumMasses = applyIntensityThreshold(ms, ms.Header.BasePeakIntensity, IntensityThreshold.Value);
                     }
                 }
-                foreach (double charge in chargeStates)
+                foreach (double chargeStateMass in chargeStates)
                 {
-                    List<double> massToleranceMatch = getMassToleranceMatches(charge, searchSpectrumMasses);
+                    List<double> massToleranceMatch = getMassToleranceMatches(chargeStateMass, searchSpectrumMasses);
 
                     // The list is > 0, if there is at least one match in the tolerance window,  
                     // hence the result spectra will be added the spectra cluster.
@@ -499,12 +498,12 @@ namespace GARSANO.SugarQbSplit
                     // Option to remove the found reporter ions.
                     if (RemoveReporterIons.Value)
                     {
-                        foreach (double x in massToleranceMatch)
+                        foreach (double matchedMass in massToleranceMatch)
                         {
                             bool removedPeak = false;
                             for (int i = 0; i < ms.PeakCentroids.Count && !removedPeak; i++)
                             {
-                                if (ms.PeakCentroids[i].Position == x)
+                                if (ms.PeakCentroids[i].Position == matchedMass)
                                 {
                                     ms.PeakCentroids.RemoveAt(i);
                                     removedPeak = true;
