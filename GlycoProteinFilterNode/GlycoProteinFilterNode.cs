@@ -25,7 +25,7 @@ namespace GlycoProteinFilterNode
         public double score { get; set; }
 
 
-        public void AddingModifactedItem(String Item)
+        public void AddingModificatedItem(String Item)
         {
             if (!String.IsNullOrEmpty(Item))
             {
@@ -66,13 +66,13 @@ namespace GlycoProteinFilterNode
         private readonly CancellationTokenSource m_searchCancel = new CancellationTokenSource();
         Dictionary<string, GlycoModificatedPeptideItem> BestScoredIonPeptides = new Dictionary<string, GlycoModificatedPeptideItem>();
        ProcessingNodeInfo searchNodeInfo;
-        PeptideItem[] internalpeptideItem;
+        PeptideItem[] internalPeptideItems;
       Workflow workflow;
       IProcessingNode m_searchnode;
       List<IProcessingNode> searchNodeList = new List<IProcessingNode>();
-       CustomDataField corrected;
-        CustomDataField corrected_modifications;
-        CustomDataField foundequal_modifications;
+       CustomDataField masterPsmField;
+        CustomDataField isobaricIDsField;
+        CustomDataField numberOfIsobaricIDsField;
 
        
         
@@ -112,7 +112,7 @@ namespace GlycoProteinFilterNode
 
         public void OnProcessingFinished(object sender, EventArgs eventArgs)
         {
-            searchNodeList.Add((IProcessingNode)(ProcessingNode)sender);
+            searchNodeList.Add((IProcessingNode)sender);
         }
 
         public void OnResultsSent(object sender, ResultsArguments eventArgs)
@@ -140,11 +140,11 @@ namespace GlycoProteinFilterNode
         public void Filtering(IProcessingNode searchNode)
         {
             ReadPeptideItem(searchNode);
-            SendProcessingMessage("Received Peptides: {0}", this.internalpeptideItem.Length.ToString());
-            if (this.internalpeptideItem.Length != 0)
+            SendProcessingMessage("Received Peptides: {0}", this.internalPeptideItems.Length);
+            if (this.internalPeptideItems.Length != 0)
             {
           
-                FilteringCore(this.internalpeptideItem);
+                FilteringCore(this.internalPeptideItems);
             }
             else
             {
@@ -156,14 +156,14 @@ namespace GlycoProteinFilterNode
         }
         
 
-        private void FilteringCore(PeptideItem[] peptidArray)
+        private void FilteringCore(PeptideItem[] peptideArray)
         {
             
             CustomDataField glycoCDF = this.FindGlycoDataField(this.WorkflowID);
             var glycoDict = this.ProcessingServices.CustomDataService.ReadString(glycoCDF);
            
 
-            foreach (PeptideItem peptideItem in peptidArray)
+            foreach (PeptideItem peptideItem in peptideArray)
             {
                 string key = peptideItem.FirstScan.ToString() + peptideItem.SpectrumFileName.ToString();
                 if (!this.BestScoredIonPeptides.ContainsKey(key))
@@ -199,18 +199,17 @@ namespace GlycoProteinFilterNode
                     }
                     else
                     {
-                        double equality = this.BestScoredIonPeptides[key].score;
-                        if (equality.Equals(peptideItem.MainScore.Value))
+                        if (this.BestScoredIonPeptides[key].score.Equals(peptideItem.MainScore.Value))
                         {
                             if (peptideItem.SearchEngineRank.Equals(1))
                             {
                                 if (glycoDict.ContainsKey(peptideItem.MassPeakData.SpectrumID))
                                 {
-                                    this.BestScoredIonPeptides[key].AddingModifactedItem(glycoDict[peptideItem.MassPeakData.SpectrumID]);
+                                    this.BestScoredIonPeptides[key].AddingModificatedItem(glycoDict[peptideItem.MassPeakData.SpectrumID]);
                                 }
                                 else
                                 {
-                                    this.BestScoredIonPeptides[key].AddingModifactedItem("");
+                                    this.BestScoredIonPeptides[key].AddingModificatedItem("");
                                 }
 
                             }
@@ -271,17 +270,17 @@ namespace GlycoProteinFilterNode
         
         public void SaveEverything()
         {
-            Dictionary<int, String> contructItem = new Dictionary<int, String>();
-            Dictionary<int, String> corrected = new Dictionary<int, string>();
-            Dictionary<int, double> foundequalitem = new Dictionary<int, double>();
+            Dictionary<int, String> isobaricIDs = new Dictionary<int, String>();
+            Dictionary<int, String> masterPsms = new Dictionary<int, string>();
+            Dictionary<int, double> numberOfIsobaricIDs = new Dictionary<int, double>();
 
             foreach (KeyValuePair<string, GlycoModificatedPeptideItem> entry in this.BestScoredIonPeptides)
             {
 
                 
-                corrected.Add(entry.Value.ID, "Master");
-                contructItem.Add(entry.Value.ID, (entry.Value.ModificatedItem.Length != 0 ? entry.Value.ModificatedItem : ""));
-                foundequalitem.Add(entry.Value.ID, entry.Value.found);
+                masterPsms.Add(entry.Value.ID, "Master");
+                isobaricIDs.Add(entry.Value.ID, (entry.Value.ModificatedItem.Length != 0 ? entry.Value.ModificatedItem : ""));
+                numberOfIsobaricIDs.Add(entry.Value.ID, entry.Value.found);
 
 
 
@@ -289,7 +288,7 @@ namespace GlycoProteinFilterNode
             if (!this.existsField(this.WorkflowID, new Guid("8713F7E6-3F19-4F55-8E14-4EF1222A8330")) && !this.existsField(this.WorkflowID, new Guid("7C8E0A9D-9A2F-47E4-9454-A3DBAD54FD5E")) && !this.existsField(this.WorkflowID, new Guid("ECD89A68-9B5A-4726-AC3B-6D981C2A411C")))
             {
                
-                this.corrected = this.ProcessingServices.CustomDataService.GetOrCreateCustomDataField(this.WorkflowID, // can be the constant in case you don't use more than one workflow at time
+                this.masterPsmField = this.ProcessingServices.CustomDataService.GetOrCreateCustomDataField(this.WorkflowID, // can be the constant in case you don't use more than one workflow at time
             new Guid("8713F7E6-3F19-4F55-8E14-4EF1222A8330"), // unique guid that identifies the custom data field,
             "SugarQbIsMasterPsm", // a displayName,
             this.searchNodeInfo.ProcessingNodeNumber, // the processing node number of the node that will give the data to the customdata store, value > 0
@@ -305,7 +304,7 @@ namespace GlycoProteinFilterNode
             1 // distributionBinWidth
             );
 
-        this.corrected_modifications = this.ProcessingServices.CustomDataService.GetOrCreateCustomDataField(this.WorkflowID, // can be the constant in case you don't use more than one workflow at time
+        this.isobaricIDsField = this.ProcessingServices.CustomDataService.GetOrCreateCustomDataField(this.WorkflowID, // can be the constant in case you don't use more than one workflow at time
                 new Guid("7C8E0A9D-9A2F-47E4-9454-A3DBAD54FD5E"), // unique guid that identifies the custom data field,
                 "IsobaricSugarQbIDs", // a displayName,
                 this.searchNodeInfo.ProcessingNodeNumber, // the processing node number of the node that will give the data to the customdata store, value > 0
@@ -324,7 +323,7 @@ namespace GlycoProteinFilterNode
 
 
 
-            this.foundequal_modifications = this.ProcessingServices.CustomDataService.GetOrCreateCustomDataField(this.WorkflowID, // can be the constant in case you don't use more than one workflow at time
+            this.numberOfIsobaricIDsField = this.ProcessingServices.CustomDataService.GetOrCreateCustomDataField(this.WorkflowID, // can be the constant in case you don't use more than one workflow at time
             new Guid("ECD89A68-9B5A-4726-AC3B-6D981C2A411C"), // unique guid that identifies the custom data field,
             "NumberOfIsobaricSugarQbIDs", // a displayName,
             this.searchNodeInfo.ProcessingNodeNumber, // the processing node number of the node that will give the data to the customdata store, value > 0
@@ -341,9 +340,9 @@ namespace GlycoProteinFilterNode
             );
 
                 
-                this.ProcessingServices.CustomDataService.WriteString(this.corrected, corrected);
-                this.ProcessingServices.CustomDataService.WriteString(this.corrected_modifications, contructItem);
-                this.ProcessingServices.CustomDataService.WriteDouble(this.foundequal_modifications, foundequalitem);
+                this.ProcessingServices.CustomDataService.WriteString(this.masterPsmField, masterPsms);
+                this.ProcessingServices.CustomDataService.WriteString(this.isobaricIDsField, isobaricIDs);
+                this.ProcessingServices.CustomDataService.WriteDouble(this.numberOfIsobaricIDsField, numberOfIsobaricIDs);
 
 
                 
@@ -351,17 +350,17 @@ namespace GlycoProteinFilterNode
             }
             else
             {
-                CustomDataField correctnessChecker = this.FindField(this.WorkflowID, new Guid("8713F7E6-3F19-4F55-8E14-4EF1222A8330"));
-                CustomDataField correctionDescriptor = this.FindField(this.WorkflowID, new Guid("7C8E0A9D-9A2F-47E4-9454-A3DBAD54FD5E"));
-                CustomDataField correction = this.FindField(this.WorkflowID, new Guid("ECD89A68-9B5A-4726-AC3B-6D981C2A411C"));
-                this.ProcessingServices.CustomDataService.WriteString(correctnessChecker, corrected);
-                if (correctionDescriptor != null)
+                CustomDataField existingMasterPsmField = this.FindField(this.WorkflowID, new Guid("8713F7E6-3F19-4F55-8E14-4EF1222A8330"));
+                CustomDataField existingIsobaricIDsField = this.FindField(this.WorkflowID, new Guid("7C8E0A9D-9A2F-47E4-9454-A3DBAD54FD5E"));
+                CustomDataField existingNumberOfIsobaricIDsField = this.FindField(this.WorkflowID, new Guid("ECD89A68-9B5A-4726-AC3B-6D981C2A411C"));
+                this.ProcessingServices.CustomDataService.WriteString(existingMasterPsmField, masterPsms);
+                if (existingIsobaricIDsField != null)
                 {
-                    this.ProcessingServices.CustomDataService.WriteString(correctionDescriptor, contructItem);
+                    this.ProcessingServices.CustomDataService.WriteString(existingIsobaricIDsField, isobaricIDs);
                 }
-                if (correction != null)
+                if (existingNumberOfIsobaricIDsField != null)
                 {
-                    this.ProcessingServices.CustomDataService.WriteDouble(correction, foundequalitem);
+                    this.ProcessingServices.CustomDataService.WriteDouble(existingNumberOfIsobaricIDsField, numberOfIsobaricIDs);
                 }
                
                 
@@ -407,7 +406,7 @@ namespace GlycoProteinFilterNode
             IPeptideItemReaderService peptideItemReaderService = ProcessingServices.Get<IPeptideItemReaderService>(true);
             using (IPeptideItemReader peptideReader = peptideItemReaderService.GetPeptideItemReader(this.workflow, this.searchNodeInfo))
             {
-                this.internalpeptideItem = peptideReader.ReadPeptideItems().ToArray();
+                this.internalPeptideItems = peptideReader.ReadPeptideItems().ToArray();
             }
         }
 
